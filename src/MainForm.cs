@@ -206,7 +206,7 @@ namespace Stavekontrol
             // never allow a window so narrow that the buttons overlap each other
             int chrome = Width - ClientSize.Width;
             int need = topBar.Padding.Horizontal + topLeft.PreferredSize.Width + topRight.PreferredSize.Width
-                + (int)Math.Round(24 * DeviceDpi / 96F) + chrome;
+                + (int)Math.Round(24 * CurrentAutoScaleDimensions.Width / 96F) + chrome;
             MinimumSize = new Size(need, MinimumSize.Height);
             if (Width < need) Width = need;
         }

@@ -63,7 +63,7 @@ namespace Stavekontrol
         protected override void WndProc(ref Message m)
         {
             base.WndProc(ref m);
-            if (m.Msg == Native.WM_PAINT && errors.Count > 0)
+            if (m.Msg == NativeMethods.WM_PAINT && errors.Count > 0)
             {
                 using (Graphics g = Graphics.FromHwnd(Handle))
                     DrawErrors(g);

@@ -59,18 +59,18 @@ namespace Stavekontrol
             get
             {
                 CreateParams cp = base.CreateParams;
-                cp.ExStyle |= Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW;
-                cp.ClassStyle |= Native.CS_DROPSHADOW;
+                cp.ExStyle |= NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TOOLWINDOW;
+                cp.ClassStyle |= NativeMethods.CS_DROPSHADOW;
                 return cp;
             }
         }
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == Native.WM_MOUSEACTIVATE)
+            if (m.Msg == NativeMethods.WM_MOUSEACTIVATE)
             {
                 // Mouse clicks are still delivered, but the popup is not activated.
-                m.Result = (IntPtr)Native.MA_NOACTIVATE;
+                m.Result = (IntPtr)NativeMethods.MA_NOACTIVATE;
                 return;
             }
             base.WndProc(ref m);

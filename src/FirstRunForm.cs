@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+namespace Stavekontrol
+{
+    public sealed class FirstRunForm : Form
+    {
+        public FirstRunForm(TrayApp app) { }
+    }
+}

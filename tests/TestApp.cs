@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Stavekontrol.Tests
+{
+    /// <summary>Starts the program as Program.Main does, in a fresh settings folder, and drives its UI.</summary>
+    internal static class TestApp
+    {
+        /// <summary>A new settings folder (XDG_CONFIG_HOME under Mono); settings.ini gets <paramref name="ini"/> unless it is null.</summary>
+        public static void FreshFolder(string ini = "Language=da-DK")
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "stavr-test-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            Directory.CreateDirectory(Settings.Folder);
+            if (ini != null) File.WriteAllText(Settings.SettingsFile, ini + "\n");
+        }
+
+        public static TrayApp Start(string ini = "Language=da-DK", bool hidden = false)
+        {
+            FreshFolder(ini);
+            TrayApp app = new TrayApp(hidden);
+            Pump(200);
+            return app;
+        }
+
+        /// <summary>Runs the message loop for a while, as Application.Run would.</summary>
+        public static void Pump(int ms)
+        {
+            Stopwatch w = Stopwatch.StartNew();
+            while (w.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        public static void Until(Func<bool> done, int timeoutMs = 20000)
+        {
+            Stopwatch w = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(w.ElapsedMilliseconds < timeoutMs, "timed out");
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        public static T Open<T>() where T : Form
+        {
+            return Application.OpenForms.OfType<T>().LastOrDefault();
+        }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control
+        {
+            return All(root).OfType<T>().First(c => match == null || match(c));
+        }
+
+        /// <summary>The tray menu's item with this text (Danish or English), sub-menus included.</summary>
+        public static ToolStripMenuItem MenuItem(TrayApp app, string text)
+        {
+            return Items(app.Menu.Items).First(i => i.Text == text);
+        }
+
+        private static IEnumerable<ToolStripMenuItem> Items(ToolStripItemCollection items)
+        {
+            foreach (ToolStripMenuItem m in items.OfType<ToolStripMenuItem>())
+            {
+                yield return m;
+                foreach (ToolStripMenuItem d in Items(m.DropDownItems)) yield return d;
+            }
+        }
+
+        /// <summary>Afslut, as the user ends the program.</summary>
+        public static void Exit(TrayApp app)
+        {
+            app.Menu.Items[app.Menu.Items.Count - 1].PerformClick();
+            Pump(50);
+        }
+    }
+}

@@ -56,7 +56,7 @@ namespace MakeDictionary
             {
                 string[] t = Tokens(dic[i].Split('\t')[0]);
                 // a second word that is no morphological field (xx:) makes a phrase, which is skipped
-                if (t.Length == 0 || t.Length > 1 && !(t[1].Length > 3 && t[1][2] == ':')) continue;
+                if (t.Length == 0 || t.Length > 1 && !(t[1].Length >= 3 && t[1][2] == ':')) continue;
                 string e = t[0];
                 int sl = -1;
                 for (int k = 0; k < e.Length && sl < 0; k++)

@@ -447,8 +447,9 @@ namespace Stavekontrol
             foreach (var w in errors)
             {
                 // Both ends are inclusive, so a caret sitting just after the last letter still
-                // counts as inside the mistake.
-                if (pos >= w.Start && pos <= w.End) return w;
+                // counts as inside the mistake. A span that an edit has left stale (the word there
+                // was just replaced, the recheck not run yet) no longer counts.
+                if (pos >= w.Start && pos <= w.End && w.End <= box.TextLength && box.Text.Substring(w.Start, w.Length) == w.Text) return w;
             }
             return null;
         }
@@ -584,7 +585,7 @@ namespace Stavekontrol
             Point p = box.GetPositionFromCharIndex(start);
             int lh = box.Font.Height;
             Point screen = box.PointToScreen(new Point(p.X, p.Y + lh + 2));
-            popup.ShowItems(this, screen, lh, prefix, common, longer, correction);
+            popup.ShowItems(this, screen, lh, prefix, common, longer, correction); box.Focus();
         }
 
         // arrow-key or mouse pick → replace the word in the text

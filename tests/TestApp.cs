@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -81,6 +82,43 @@ namespace Stavekontrol.Tests
                 yield return m;
                 foreach (ToolStripMenuItem d in Items(m.DropDownItems)) yield return d;
             }
+        }
+
+        private const BindingFlags Inner = BindingFlags.NonPublic | BindingFlags.Instance;
+
+        /// <summary>Calls a control's protected or private method, as Windows Forms itself would.</summary>
+        public static object Call(object o, string method, params object[] args)
+        {
+            return o.GetType().GetMethods(Inner | BindingFlags.Public).Concat(typeof(Control).GetMethods(Inner))
+                .First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(o, args);
+        }
+
+        public static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, Inner).GetValue(o);
+        }
+
+        /// <summary>A key as the message loop hands it on: the form's ProcessCmdKey first, then the control's own handling.</summary>
+        public static void Key(Control c, Keys keyData)
+        {
+            Message m = Message.Create(c.Handle, 0x100, (IntPtr)(int)(keyData & Keys.KeyCode), IntPtr.Zero);
+            if ((bool)Call(c.FindForm(), "ProcessCmdKey", m, keyData)) return;
+            if ((keyData & Keys.Modifiers) != 0) Call(c, "OnKeyDown", new KeyEventArgs(keyData));
+            else Call(c, "WndProc", m);
+            Pump(30);
+        }
+
+        /// <summary>Types text into a control key by key (WM_KEYDOWN, then WM_CHAR).</summary>
+        public static void Type(Control c, string text)
+        {
+            foreach (char ch in text)
+            {
+                Keys k = char.IsLetterOrDigit(ch) && ch < 128 ? (Keys)char.ToUpperInvariant(ch) : ch == ' ' ? Keys.Space : Keys.OemPeriod;
+                Key(c, k);
+                Call(c, "WndProc", Message.Create(c.Handle, 0x102, (IntPtr)ch, IntPtr.Zero));
+                Pump(30);
+            }
+            Pump(300);
         }
 
         /// <summary>Afslut, as the user ends the program.</summary>

@@ -113,7 +113,6 @@ namespace MakeDictionary
         {
             List<string> meta = new List<string>();
             bool compound = false;
-            HashSet<int> headers = new HashSet<int>();
             foreach (string l in lines)
             {
                 string[] t = Tokens(l);
@@ -146,20 +145,17 @@ namespace MakeDictionary
                     case "PFX":
                     case "SFX":
                         if (t.Length < 4) break;
-                        List<Affix> list;
-                        if (headers.Add(f))
+                        if (!affixes.ContainsKey(f))
                         {
-                            // header: flag, cross product Y/N, number of rules
-                            affixes[f] = new List<Affix>();
-                            affixes[f].Add(new Affix { Pfx = t[0] == "PFX", Cross = t[2] == "Y", Cond = null });
+                            // header (flag, cross product Y/N, number of rules), kept as the class's first entry
+                            affixes[f] = new List<Affix> { new Affix { Pfx = t[0] == "PFX", Cross = t[2] == "Y" } };
                             break;
                         }
-                        list = affixes[f];
                         string[] app = t[3].Split('/');
-                        list.Add(new Affix
+                        affixes[f].Add(new Affix
                         {
                             Pfx = t[0] == "PFX",
-                            Cross = list[0].Cross,
+                            Cross = affixes[f][0].Cross,
                             Strip = t[2] == "0" ? "" : t[2],
                             Append = app[0] == "0" ? "" : app[0],
                             Cont = app.Length > 1 ? Flags(app[1]) : new int[0],

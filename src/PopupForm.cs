@@ -195,6 +195,7 @@ namespace Stavekontrol
             int lh = box.Font.Height;
             list.ShowItems(this, box.PointToScreen(new Point(p.X, p.Y + lh + 2)), lh, "",
                 engine.Suggest(listWord.Text, 10).ConvertAll(x => x.Text), null, true);
+            box.Focus(); // Mono gives a newly shown form the keys
         }
     }
 }

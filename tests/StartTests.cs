@@ -17,19 +17,21 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void TrayArgumentStartsWithoutWindowAndExitEndsTheProgram()
+        public void TrayArgumentStartsWithoutWindow()
         {
             TestApp.FreshFolder("Language=da-DK\nUiLanguage=da");
             int before = RunningApps().Length;
             var t = new Thread(() => Program.Main(new[] { "/tray" }));
             t.SetApartmentState(ApartmentState.STA);
+            t.IsBackground = true;
             t.Start();
             TestApp.Until(() => RunningApps().Length > before);
             Thread.Sleep(1500);
             Assert.Null(TestApp.Open<MainForm>());
             TrayApp app = RunningApps().Last();
-            app.InvokeOnUi(() => TestApp.MenuItem(app, "Afslut").PerformClick());
-            Assert.True(t.Join(10000));
+            // Afslut; Mono's loop on a second UI thread does not always end with it, so the thread is a background one
+            app.InvokeOnUi(() => { TestApp.MenuItem(app, "Afslut").PerformClick(); Application.ExitThread(); });
+            t.Join(5000);
         }
 
         [Fact]

@@ -10,7 +10,6 @@ int RegisterHotKey(HWND hwnd, int id, unsigned mods, unsigned vk) { return 1; }
 int UnregisterHotKey(HWND hwnd, int id) { return 1; }
 HWND GetForegroundWindow(void) { return 0; }
 unsigned GetClipboardSequenceNumber(void) { return 1; }
-short GetAsyncKeyState(int vk) { return 0; }
 unsigned SendInput(unsigned n, void *inputs, int size) { return n; }
 int SetForegroundWindow(HWND hwnd) { return 1; }
 int BringWindowToTop(HWND hwnd) { return 1; }
@@ -18,6 +17,36 @@ int IsIconic(HWND hwnd) { return 0; }
 int ShowWindow(HWND hwnd, int cmd) { return 1; }
 unsigned GetWindowThreadProcessId(HWND hwnd, unsigned *pid) { if (pid) *pid = 0; return 0; }
 int AttachThreadInput(unsigned a, unsigned b, int attach) { return 1; }
+
+/* The stand-in's keyboard. Windows never calls a low-level keyboard hook here, so
+ * SetWindowsHookEx keeps the procedure it was given, and StandInKey delivers a key event to it as
+ * Windows would (its answer: non-zero when the hook took the key). The keys it delivered stay held
+ * for GetAsyncKeyState until their key-up. ToUnicodeEx gives the letters of a US layout. */
+typedef intptr_t (*HOOKPROC)(int code, uintptr_t wParam, intptr_t lParam);
+typedef struct { unsigned vk, scan, flags, time; uintptr_t extra; } KBDLLHOOKSTRUCT;
+static HOOKPROC keyboard;
+static unsigned char held[256];
+
+void *SetWindowsHookExW(int id, HOOKPROC proc, void *mod, unsigned thread) { if (id == 13) keyboard = proc; return (void *)(intptr_t)id; }
+int UnhookWindowsHookEx(void *hook) { if ((intptr_t)hook == 13) keyboard = 0; return 1; }
+intptr_t CallNextHookEx(void *hook, int code, uintptr_t w, intptr_t l) { return 0; }
+intptr_t StandInKey(unsigned vk, int up, uintptr_t extra)
+{
+    KBDLLHOOKSTRUCT k = { vk, 0, up ? 0x80 : 0, 0, extra };
+    held[vk & 255] = !up;
+    return keyboard ? keyboard(0, up ? 0x101 : 0x100, (intptr_t)&k) : 0;
+}
+short GetAsyncKeyState(int vk) { return held[vk & 255] ? (short)0x8000 : 0; }
+short GetKeyState(int vk) { return 0; }
+void *GetKeyboardLayout(unsigned thread) { return 0; }
+int ToUnicodeEx(unsigned vk, unsigned scan, const unsigned char *state, uint16_t *buf, int n, unsigned flags, void *hkl)
+{
+    if (vk < 'A' || vk > 'Z' || n < 1) return 0;
+    buf[0] = (state[0x10] & 0x80) ? vk : vk + 32; /* Shift for capitals */
+    return 1;
+}
+int GetGUIThreadInfo(unsigned thread, void *info) { return 0; } /* no caret known: the mouse */
+int ClientToScreen(HWND hwnd, void *point) { return 1; }
 
 /* dwmapi */
 int DwmSetWindowAttribute(HWND hwnd, unsigned attr, const void *value, unsigned size) { return 0; }

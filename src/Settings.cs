@@ -61,6 +61,7 @@ namespace Stavekontrol
         public int PopupX = int.MinValue;
         public int PopupY = int.MinValue;
         public string DeepLKey = "";         // krypteres ved gemning
+        public string DeepLUrl = "";         // tom = DeepLs egen server (free eller pro efter nøglen)
         public string TranslateEnglish = "EN-GB";  // dansk → engelsk i oversætteren: EN-GB eller EN-US
         /// <summary>
         /// Width and height are read and written as a group with WindowX and WindowY.
@@ -140,6 +141,7 @@ namespace Stavekontrol
                             case "PopupX": int.TryParse(val, out s.PopupX); break;
                             case "PopupY": int.TryParse(val, out s.PopupY); break;
                             case "DeepLKey": s.DeepLKey = Unprotect(val); break;
+                            case "DeepLUrl": s.DeepLUrl = val; break;
                             case "TranslateEnglish": s.TranslateEnglish = val == "EN-US" ? "EN-US" : "EN-GB"; break;
                         }
                     }
@@ -187,6 +189,7 @@ namespace Stavekontrol
                     sb.AppendLine("; DeepL-nøglen er krypteret og kan kun læses af din Windows-bruger");
                     sb.AppendLine("DeepLKey=" + Protect(DeepLKey));
                 }
+                if (DeepLUrl.Length > 0) sb.AppendLine("DeepLUrl=" + DeepLUrl);
                 // Window position and size are only written once a width has been stored, so the
                 // defaults stay in effect until then.
                 if (WindowW > 0)

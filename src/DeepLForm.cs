@@ -22,7 +22,7 @@ namespace Stavekontrol
             var gb = new RadioButton { Text = L.T("Britisk engelsk (EN-GB)", "British English (EN-GB)"), AutoSize = true };
             var us = new RadioButton { Text = L.T("Amerikansk engelsk (EN-US)", "American English (EN-US)"), AutoSize = true, Margin = new Padding(3, 3, 3, 12) };
             (app.Settings.TranslateEnglish == "EN-US" ? us : gb).Checked = true;
-            var ok = new RoundButton { Text = "OK", DialogResult = DialogResult.OK };
+            var ok = new RoundButton { Text = "OK", DialogResult = DialogResult.OK, Margin = new Padding(0) };
             var cancel = new RoundButton { Text = L.T("Annuller", "Cancel"), DialogResult = DialogResult.Cancel, Margin = new Padding(6, 0, 0, 0) };
             ok.Click += (s, e) =>
             {

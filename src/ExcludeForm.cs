@@ -63,8 +63,8 @@ namespace Stavekontrol
             {
                 // et indtastet navn vises som sig selv, et valgt kørende program med sin beskrivelse
                 string name = nameBox.Text.Trim(), shown;
-                if (name.Length == 0) return;
-                apps[name] = running.TryGetValue(name, out shown) ? shown : name;
+                if (name.Length > 0 && !apps.ContainsKey(name))
+                    apps[name] = running.TryGetValue(name, out shown) ? shown : name;
                 nameBox.Text = "";
                 Fill();
             };

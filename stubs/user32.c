@@ -10,7 +10,6 @@ int RegisterHotKey(HWND hwnd, int id, unsigned mods, unsigned vk) { return 1; }
 int UnregisterHotKey(HWND hwnd, int id) { return 1; }
 HWND GetForegroundWindow(void) { return 0; }
 unsigned GetClipboardSequenceNumber(void) { return 1; }
-unsigned SendInput(unsigned n, void *inputs, int size) { return n; }
 int SetForegroundWindow(HWND hwnd) { return 1; }
 int BringWindowToTop(HWND hwnd) { return 1; }
 int IsIconic(HWND hwnd) { return 0; }
@@ -35,6 +34,25 @@ intptr_t StandInKey(unsigned vk, int up, uintptr_t extra)
     KBDLLHOOKSTRUCT k = { vk, 0, up ? 0x80 : 0, 0, extra };
     held[vk & 255] = !up;
     return keyboard ? keyboard(0, up ? 0x101 : 0x100, (intptr_t)&k) : 0;
+}
+/* SendInput: as on Windows, injected keys pass the low-level hook (flag LLKHF_INJECTED) and are
+ * held until their key-up; the program in front is not here, so nothing more happens to them. */
+typedef struct { uint16_t vk, scan; unsigned flags, time; uintptr_t extra; } KEYBDINPUT;
+typedef struct { int dx, dy; unsigned data, flags, time; uintptr_t extra; } MOUSEINPUT;
+typedef struct { unsigned type; union { MOUSEINPUT mi; KEYBDINPUT ki; } u; } INPUT;
+unsigned SendInput(unsigned n, INPUT *inputs, int size)
+{
+    if (size != sizeof(INPUT)) return 0;
+    for (unsigned i = 0; i < n; i++)
+    {
+        if (inputs[i].type != 1) continue;
+        KEYBDINPUT *ki = &inputs[i].u.ki;
+        int up = (ki->flags & 2) != 0;
+        KBDLLHOOKSTRUCT k = { ki->vk, ki->scan, (up ? 0x80 : 0) | 0x10, ki->time, ki->extra };
+        if (!(ki->flags & 4)) held[ki->vk & 255] = !up; /* KEYEVENTF_UNICODE: no key is held */
+        if (keyboard) keyboard(0, up ? 0x101 : 0x100, (intptr_t)&k);
+    }
+    return n;
 }
 short GetAsyncKeyState(int vk) { return held[vk & 255] ? (short)0x8000 : 0; }
 short GetKeyState(int vk) { return 0; }

@@ -177,6 +177,36 @@ namespace Stavekontrol.Tests
             TestApp.Exit(app);
         }
 
+        private static readonly System.Collections.Generic.List<string> sent = new System.Collections.Generic.List<string>();
+        private static readonly NativeMethods.HookProc seeKeys = SeeKeys;
+
+        private static System.IntPtr SeeKeys(int code, System.IntPtr w, System.IntPtr l)
+        {
+            var k = (NativeMethods.KBDLLHOOKSTRUCT)System.Runtime.InteropServices.Marshal.PtrToStructure(l, typeof(NativeMethods.KBDLLHOOKSTRUCT));
+            sent.Add(k.vkCode.ToString("X") + (w.ToInt32() == NativeMethods.WM_KEYDOWN ? " down" : " up"));
+            return System.IntPtr.Zero;
+        }
+
+        [Fact]
+        public void DictateSendsWinHToWindows()
+        {
+            Start();
+            // a hook of the test's own sees what Windows gets (the stand-in hands SendInput's keys to it)
+            sent.Clear();
+            System.IntPtr h = NativeMethods.SetWindowsHookEx(NativeMethods.WH_KEYBOARD_LL, seeKeys, System.IntPtr.Zero, 0);
+            try
+            {
+                TestApp.Find<RoundButton>(main, b => b.Text == "🎤 Indtal").PerformClick();
+                TestApp.Until(() => sent.Count == 4, 3000);
+                Assert.Equal(new[] { "5B down", "48 down", "48 up", "5B up" }, sent);
+            }
+            finally
+            {
+                NativeMethods.UnhookWindowsHookEx(h);
+                TestApp.Exit(app);
+            }
+        }
+
         [Fact]
         public void ClosingHidesToTrayAndRemembersTheWindow()
         {

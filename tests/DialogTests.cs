@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    [Collection("UI")]
     public class DialogTests
     {
         static string Typing => L.T("Forslag mens du skriver (alle programmer)", "Suggestions while typing (all apps)");
@@ -40,7 +41,7 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void FirstStartIntroductionSetsLanguageAndTypingAndShowsAgainFromMenu()
+        public void FirstStartIntroductionSetsLanguageAndTypingAndShowsAgainFromMenu() => TestApp.Ui(() =>
         {
             OnDialog<FirstRunForm>(f =>
             {
@@ -71,10 +72,10 @@ namespace Stavekontrol.Tests
             Assert.True(app.Settings.AutoSuggest);
             Assert.Equal("en-GB", app.Settings.Language);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void ExcludedAppsAddRemoveOkSaves()
+        public void ExcludedAppsAddRemoveOkSaves() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start();
             Exclude(app, f =>
@@ -89,10 +90,10 @@ namespace Stavekontrol.Tests
             Assert.False(saved.ContainsKey("cmd"));
             Assert.Equal(Settings.DefaultExcludedApps().Count, saved.Count);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void ExcludedAppsCancelKeepsAndStandardRestores()
+        public void ExcludedAppsCancelKeepsAndStandardRestores() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start("Language=da-DK\nExcludeApps=notepad");
             string before = File.ReadAllText(Settings.SettingsFile);
@@ -111,10 +112,10 @@ namespace Stavekontrol.Tests
             });
             Assert.Equal(Settings.DefaultExcludedApps().OrderBy(kv => kv.Key), Settings.Load().ExcludedApps.OrderBy(kv => kv.Key));
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void AddingIgnoresBlankAndKeepsOneEntryPerProcessName()
+        public void AddingIgnoresBlankAndKeepsOneEntryPerProcessName() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start();
             Exclude(app, f =>
@@ -125,6 +126,6 @@ namespace Stavekontrol.Tests
             });
             Assert.Equal(Settings.DefaultExcludedApps(), app.Settings.ExcludedApps);
             TestApp.Exit(app);
-        }
+        });
     }
 }

@@ -4,10 +4,11 @@ using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    [Collection("UI")]
     public class DictionaryTests
     {
         [Fact]
-        public void EmbeddedDictionariesCheckSuggestAndComplete()
+        public void EmbeddedDictionariesCheckSuggestAndComplete() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start();
             SpellEngine da = app.GetEngine("da-DK");
@@ -29,6 +30,6 @@ namespace Stavekontrol.Tests
             Assert.True(us.IsCorrect("color") && !us.IsCorrect("colour") && !us.IsCorrect("organise"));
             Assert.Contains("receive", us.Suggest("recieve", 10).Select(s => s.Text));
             TestApp.Exit(app);
-        }
+        });
     }
 }

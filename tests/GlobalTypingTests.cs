@@ -10,6 +10,7 @@ using Xunit;
 namespace Stavekontrol.Tests
 {
     /// <summary>Keys typed in "another program" reach the hook through the stand-in's keyboard (stubs/user32.c).</summary>
+    [Collection("UI")]
     public class GlobalTypingTests
     {
         const string Ini = "Language=da-DK\nUiLanguage=da";
@@ -71,7 +72,7 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void MenuAndPauseShortcutStartAndStopTheHook()
+        public void MenuAndPauseShortcutStartAndStopTheHook() => TestApp.Ui(() =>
         {
             With("", app =>
             {
@@ -89,10 +90,10 @@ namespace Stavekontrol.Tests
                 Type("alm");
                 Wait();
             });
-        }
+        });
 
         [Fact]
-        public void TypedWordGetsCompletionsAndCtrl1TypesThePick()
+        public void TypedWordGetsCompletionsAndCtrl1TypesThePick() => TestApp.Ui(() =>
         {
             With("\nAutoSuggest=1", app =>
             {
@@ -115,10 +116,10 @@ namespace Stavekontrol.Tests
                 TestApp.Pump(100);
                 Assert.Null(Shown());
             });
-        }
+        });
 
         [Fact]
-        public void OwnInputBackspaceAndEscAreFollowed()
+        public void OwnInputBackspaceAndEscAreFollowed() => TestApp.Ui(() =>
         {
             With("\nAutoSuggest=1", app =>
             {
@@ -137,10 +138,10 @@ namespace Stavekontrol.Tests
                 Type("x"); // Esc ended the word, so this isn't "sommerhusx"
                 Assert.Null(Shown());
             });
-        }
+        });
 
         [Fact]
-        public void PlusDictionaryAddsTheTypedWord()
+        public void PlusDictionaryAddsTheTypedWord() => TestApp.Ui(() =>
         {
             With("\nAutoSuggest=1", app =>
             {
@@ -153,6 +154,6 @@ namespace Stavekontrol.Tests
                 Assert.Contains("sommerhuss", app.Settings.UserWords);
                 Assert.Null(Shown());
             });
-        }
+        });
     }
 }

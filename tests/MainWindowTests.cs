@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    [Collection("UI")]
     public class MainWindowTests
     {
         private TrayApp app;
@@ -31,7 +32,7 @@ namespace Stavekontrol.Tests
         private SuggestPopup List { get { return TestApp.Field<SuggestPopup>(main, "popup"); } }
 
         [Fact]
-        public void CheckingUnderlinesMistakesAndSkipsWhatIsNoWord()
+        public void CheckingUnderlinesMistakesAndSkipsWhatIsNoWord() => TestApp.Ui(() =>
         {
             Start();
             Assert.Contains("Genvej i andre programmer: Ctrl+Alt+K", status.Text);
@@ -42,10 +43,10 @@ namespace Stavekontrol.Tests
             Assert.Empty(Errors("Jeg har et hus."));
             Assert.Equal("Dansk  ·  Ingen stavefejl ✓  ·  4 ord", status.Text);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void RightClickReplacesAddsAndIgnores()
+        public void RightClickReplacesAddsAndIgnores() => TestApp.Ui(() =>
         {
             Start();
             Errors("et huss og en bill og en katt");
@@ -63,7 +64,7 @@ namespace Stavekontrol.Tests
             Assert.Empty(box.Errors);
             Assert.Contains("bill", File.ReadAllLines(Settings.WordsFile));
             TestApp.Exit(app);
-        }
+        });
 
         private ToolStripItemCollection RightClick(int index)
         {
@@ -75,7 +76,7 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void InlineListCompletesCorrectsAndClosesWithEsc()
+        public void InlineListCompletesCorrectsAndClosesWithEsc() => TestApp.Ui(() =>
         {
             Start();
             TestApp.Type(box, "Det er alm");
@@ -99,10 +100,10 @@ namespace Stavekontrol.Tests
             TestApp.Key(box, Keys.Escape);
             Assert.False(main.Visible);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void AddWordFromTheInlineList()
+        public void AddWordFromTheInlineList() => TestApp.Ui(() =>
         {
             Start();
             TestApp.Type(box, "en sommerhuss");
@@ -116,10 +117,10 @@ namespace Stavekontrol.Tests
             Assert.Contains("sommerhuss", File.ReadAllLines(Settings.WordsFile));
             Assert.Empty(box.Errors);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void AutocorrectFixesOnSpaceAndBackspaceUndoes()
+        public void AutocorrectFixesOnSpaceAndBackspaceUndoes() => TestApp.Ui(() =>
         {
             Start();
             TestApp.Find<CheckBox>(main).Checked = true;
@@ -131,10 +132,10 @@ namespace Stavekontrol.Tests
             TestApp.Type(box, " tlefon ");
             Assert.Equal("tlefon tlefon ", box.Text); // left alone from now on
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void LanguageFromComboAndMenuRechecksAndIsRemembered()
+        public void LanguageFromComboAndMenuRechecksAndIsRemembered() => TestApp.Ui(() =>
         {
             Start();
             Assert.Equal(new[] { "colour" }, Errors("colour hus"));
@@ -146,10 +147,10 @@ namespace Stavekontrol.Tests
             TestApp.Until(() => box.Errors.Count == 2);
             Assert.Contains("Language=en-US", File.ReadAllText(Settings.SettingsFile));
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void CopyAllClearAndPasteAsPlainText()
+        public void CopyAllClearAndPasteAsPlainText() => TestApp.Ui(() =>
         {
             Start();
             box.Text = "et\nto";
@@ -165,17 +166,17 @@ namespace Stavekontrol.Tests
             TestApp.Key(box, Keys.Control | Keys.V);
             Assert.Equal("tre\nfire", box.Text);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void WordsAddedToTheFileByAnotherProgramCountAtOnce()
+        public void WordsAddedToTheFileByAnotherProgramCountAtOnce() => TestApp.Ui(() =>
         {
             Start();
             Assert.NotEmpty(Errors("et sommerhuss"));
             File.AppendAllText(Settings.WordsFile, "sommerhuss\n");
             TestApp.Until(() => box.Errors.Count == 0, 5000);
             TestApp.Exit(app);
-        }
+        });
 
         private static readonly System.Collections.Generic.List<string> sent = new System.Collections.Generic.List<string>();
         private static readonly NativeMethods.HookProc seeKeys = SeeKeys;
@@ -188,7 +189,7 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void DictateSendsWinHToWindows()
+        public void DictateSendsWinHToWindows() => TestApp.Ui(() =>
         {
             Start();
             // a hook of the test's own sees what Windows gets (the stand-in hands SendInput's keys to it)
@@ -205,10 +206,10 @@ namespace Stavekontrol.Tests
                 NativeMethods.UnhookWindowsHookEx(h);
                 TestApp.Exit(app);
             }
-        }
+        });
 
         [Fact]
-        public void ClosingHidesToTrayAndRemembersTheWindow()
+        public void ClosingHidesToTrayAndRemembersTheWindow() => TestApp.Ui(() =>
         {
             Start();
             main.Bounds = new System.Drawing.Rectangle(40, 50, 700, 400);
@@ -224,6 +225,6 @@ namespace Stavekontrol.Tests
             app = new TrayApp(false); // started again, same settings folder
             Assert.Equal(new System.Drawing.Rectangle(40, 50, 700, 400), TestApp.Open<MainForm>().Bounds);
             TestApp.Exit(app);
-        }
+        });
     }
 }

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    [Collection("UI")]
     public class PopupFormTests
     {
         const string Danish = "Language=da-DK\nUiLanguage=da";
@@ -48,7 +49,7 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void HotkeyBoxPastesBackTheCorrectedText()
+        public void HotkeyBoxPastesBackTheCorrectedText() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start(Danish, true);
             var got = new List<Tuple<string, bool>>();
@@ -65,10 +66,10 @@ namespace Stavekontrol.Tests
             Assert.Equal(Tuple.Create("Jeg har et sommerhus ved havet og en bil.", true), Assert.Single(got));
             Assert.True(f.IsDisposed);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void AddToMyWordsClearsTheMistake()
+        public void AddToMyWordsClearsTheMistake() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start(Danish, true);
             var f = Open(app, new List<Tuple<string, bool>>());
@@ -81,10 +82,10 @@ namespace Stavekontrol.Tests
             Assert.Empty(TestApp.Find<SpellTextBox>(f).Errors);
             Assert.Contains("sommerhuss", app.Settings.UserWords);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void CancellingHandsNullOnceAndRefocusesOnlyWhenOursClosedIt()
+        public void CancellingHandsNullOnceAndRefocusesOnlyWhenOursClosedIt() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start(Danish, true);
             var got = new List<Tuple<string, bool>>();
@@ -107,10 +108,10 @@ namespace Stavekontrol.Tests
             TestApp.Pump(100);
             Assert.Equal(Tuple.Create((string)null, false), Assert.Single(got));
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void MovedBoxIsRememberedUnlessPlacedAtTheMouse()
+        public void MovedBoxIsRememberedUnlessPlacedAtTheMouse() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start(Danish, true);
             var got = new List<Tuple<string, bool>>();
@@ -131,6 +132,6 @@ namespace Stavekontrol.Tests
             f.Close();
             Assert.Equal(150, Settings.Load().PopupX);
             TestApp.Exit(app);
-        }
+        });
     }
 }

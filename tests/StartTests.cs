@@ -2,40 +2,36 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    [Collection("UI")]
     public class StartTests
     {
-        private static TrayApp[] RunningApps()
-        {
-            var f = (MulticastDelegate)typeof(Theme).GetField("Changed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            return f == null ? new TrayApp[0] : f.GetInvocationList().Select(d => d.Target).OfType<TrayApp>().ToArray();
-        }
-
         [Fact]
-        public void TrayArgumentStartsWithoutWindow()
+        public void TrayArgumentStartsWithoutWindow() => TestApp.Ui(() =>
         {
             TestApp.FreshFolder("Language=da-DK\nUiLanguage=da");
-            int before = RunningApps().Length;
-            var t = new Thread(() => Program.Main(new[] { "/tray" }));
-            t.SetApartmentState(ApartmentState.STA);
-            t.IsBackground = true;
+            int before = TestApp.RunningApps().Length;
+            bool shown = true;
+            // once the program runs its own loop: look for the window, then Afslut, which ends Program.Main
+            var t = new Timer { Interval = 1500 };
+            t.Tick += (s, e) =>
+            {
+                t.Dispose();
+                shown = TestApp.Open<MainForm>() != null;
+                TestApp.MenuItem(TestApp.RunningApps().Last(), "Afslut").PerformClick();
+            };
             t.Start();
-            TestApp.Until(() => RunningApps().Length > before);
-            Thread.Sleep(1500);
-            Assert.Null(TestApp.Open<MainForm>());
-            TrayApp app = RunningApps().Last();
-            // Afslut; Mono's loop on a second UI thread does not always end with it, so the thread is a background one
-            app.InvokeOnUi(() => { TestApp.MenuItem(app, "Afslut").PerformClick(); Application.ExitThread(); });
-            t.Join(5000);
-        }
+            Program.Main(new[] { "/tray" });
+            Assert.Equal(before + 1, TestApp.RunningApps().Length);
+            Assert.False(shown);
+        });
 
         [Fact]
-        public void MainWindowMenuLanguageThemeAndStartWithWindows()
+        public void MainWindowMenuLanguageThemeAndStartWithWindows() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start("Language=da-DK\nUiLanguage=da\nTheme=light");
             MainForm main = TestApp.Open<MainForm>();
@@ -64,10 +60,10 @@ namespace Stavekontrol.Tests
             Assert.Contains("UiLanguage=en", ini);
             Assert.Contains("Theme=dark", ini);
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
-        public void PauseShortcutTogglesSuggestionsAndShowsToast()
+        public void PauseShortcutTogglesSuggestionsAndShowsToast() => TestApp.Ui(() =>
         {
             TrayApp app = TestApp.Start("Language=da-DK\nUiLanguage=da");
             app.ToggleAutoSuggest(true); // what the pause shortcut calls
@@ -80,7 +76,7 @@ namespace Stavekontrol.Tests
             Assert.False(app.Settings.AutoSuggest);
             Assert.Contains("AutoSuggest=0", File.ReadAllText(Settings.SettingsFile));
             TestApp.Exit(app);
-        }
+        });
 
         [Fact]
         public void SettingsSurviveSaveAndLoadAndBadValuesFallBack()

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -12,9 +14,72 @@ using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    /// <summary>Every test class is in this one collection, so the UI thread ends after the last test.</summary>
+    [CollectionDefinition("UI")]
+    public class UiCollection : ICollectionFixture<UiCollection.End>
+    {
+        public sealed class End : IDisposable
+        {
+            public void Dispose() { TestApp.EndUi(); }
+        }
+    }
+
     /// <summary>Starts the program as Program.Main does, in a fresh settings folder, and drives its UI.</summary>
     internal static class TestApp
     {
+        private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+        private static Thread ui;
+
+        /// <summary>Runs a test's body on the one UI thread, where the program's forms live, with a Windows Forms
+        /// synchronization context there as under Application.Run, so an await comes back to that thread.</summary>
+        public static void Ui(Action body)
+        {
+            if (ui == null)
+            {
+                ui = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    foreach (Action a in work.GetConsumingEnumerable()) a();
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.IsBackground = true;
+                ui.Start();
+            }
+            ExceptionDispatchInfo failed = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                work.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception e) { failed = ExceptionDispatchInfo.Capture(e); }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failed != null) failed.Throw();
+        }
+
+        /// <summary>After the last test: what is left of the program is disposed on its own thread, and the thread ends.</summary>
+        public static void EndUi()
+        {
+            if (ui == null) return;
+            Ui(() =>
+            {
+                foreach (TrayApp app in RunningApps()) app.Dispose();
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) f.Dispose();
+                Application.DoEvents();
+            });
+            work.CompleteAdding();
+            ui.Join();
+        }
+
+        /// <summary>Every TrayApp made so far: each subscribes to Theme.Changed.</summary>
+        public static TrayApp[] RunningApps()
+        {
+            var f = (MulticastDelegate)typeof(Theme).GetField("Changed", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            return f == null ? new TrayApp[0] : f.GetInvocationList().Select(d => d.Target).OfType<TrayApp>().ToArray();
+        }
+
         /// <summary>A new settings folder (XDG_CONFIG_HOME under Mono); settings.ini gets <paramref name="ini"/> unless it is null.</summary>
         public static void FreshFolder(string ini = "Language=da-DK")
         {

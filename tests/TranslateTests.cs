@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Stavekontrol.Tests
 {
+    [Collection("UI")]
     public class TranslateTests
     {
         const string Key = "stub-key:fx";
@@ -67,7 +68,7 @@ namespace Stavekontrol.Tests
         }
 
         [Fact]
-        public void TranslatesTextOrSelectionAfterAskingForKey()
+        public void TranslatesTextOrSelectionAfterAskingForKey() => TestApp.Ui(() =>
         {
             HttpListener stub;
             TrayApp app = Start("", out stub);
@@ -80,10 +81,10 @@ namespace Stavekontrol.Tests
             Assert.Equal("Der er ingen tekst at oversætte", Status(main));
             TestApp.Exit(app);
             stub.Close();
-        }
+        });
 
         [Fact]
-        public void KeyAndEnglishFromDialogSurviveRestartAndSetTheDirection()
+        public void KeyAndEnglishFromDialogSurviveRestartAndSetTheDirection() => TestApp.Ui(() =>
         {
             HttpListener stub;
             TrayApp app = Start("", out stub);
@@ -110,10 +111,10 @@ namespace Stavekontrol.Tests
             Assert.DoesNotContain("DeepLKey", File.ReadAllText(Settings.SettingsFile));
             TestApp.Exit(app);
             stub.Close();
-        }
+        });
 
         [Fact]
-        public void RefusedKeyQuotaAndNoConnectionAreSaidInPlainWords()
+        public void RefusedKeyQuotaAndNoConnectionAreSaidInPlainWords() => TestApp.Ui(() =>
         {
             HttpListener stub;
             TrayApp app = Start("DeepLKey=wrong", out stub);
@@ -138,6 +139,6 @@ namespace Stavekontrol.Tests
             Assert.StartsWith("Kvoten hos DeepL er brugt op", Status(Translate("hus")));
             quota.Close();
             TestApp.Exit(app);
-        }
+        });
     }
 }

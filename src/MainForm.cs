@@ -391,9 +391,9 @@ namespace Stavekontrol
                 // apart while the clipboard is busy.
                 Clipboard.SetDataObject(box.Text.Replace("\n", "\r\n"),
                     true /* survive exit — Ctrl+V in other apps keeps working */, 5, 50);
+                status.Text = L.T("Teksten er kopieret", "The text has been copied");
             }
             catch { }
-            status.Text = L.T("Teksten er kopieret", "The text has been copied");
         }
 
         public void InvalidateResults()

@@ -384,13 +384,13 @@ namespace Stavekontrol
         private bool CanSplit(string w, int i, int parts, Dictionary<int, bool> memo)
         {
             // Memo key packs position and part count as i*64+parts; part counts of 64 or more
-            // would collide with the next position, so cpdMax is expected to stay below 64.
+            // would collide with the next position, so cpdMax is expected to stay below 63.
             int dkey = i * 64 + parts;
             bool cached;
             if (memo.TryGetValue(dkey, out cached)) return cached;
             bool ok = false;
             int n = w.Length;
-            if (parts < cpdMax)
+            if (parts <= cpdMax)
             for (int end = i + cpdMin; end <= n && !ok; end++)
             {
                 // The whole word as a single part is skipped, because plain lookup already handled
@@ -713,6 +713,7 @@ namespace Stavekontrol
             foreach (string s in freqWords)
             {
                 if (s.Length < minLength || !s.StartsWith(pl, StringComparison.Ordinal)) continue;
+                if ((Lookup(s) & 0x30) != 0 || s.IndexOf('\'') >= 0) continue;  // forbudte, uden forslag, apostrof
                 if (seen.Add(s))
                 {
                     result.Add(ApplyCase(prefix, s));

@@ -338,7 +338,7 @@ namespace Stavekontrol
                     if (NextRect(c).Contains(e.Location)) button = c == 0 ? "ln" : "rn";
                 }
             }
-            if (correction && AddRect().Contains(e.Location)) button = "add";
+            if (correction && button == null && AddRect().Contains(e.Location)) button = "add";
 
             if (col != hoverCol || row != hoverRow || button != hoverButton)
             {

@@ -43,7 +43,7 @@ namespace Stavekontrol
                 int j = i;
                 while (j < e)
                 {
-                    if (!Char.IsLetter(text[j])) { j++; continue; }
+                    if (!Char.IsLetter(text[j]) && !Char.IsDigit(text[j]) && text[j] != '_') { j++; continue; }
                     int wStart = j;
                     int wEnd = j;
                     bool hasDigit = false;

@@ -14,6 +14,8 @@ namespace Stavekontrol.Tests
             SpellEngine da = app.GetEngine("da-DK");
             foreach (string w in new[] { "hus", "huse", "husene", "gik", "almindelig", "almindeligt", "arbejdsplads", "husbåd", "sommerhus", "sommerferiehus" })
                 Assert.True(da.IsCorrect(w), w);
+            // COMPOUNDWORDMAX 10: ten parts are a compound, eleven are not
+            Assert.True(da.IsCorrect(string.Concat(Enumerable.Repeat("hus", 10))) && !da.IsCorrect(string.Concat(Enumerable.Repeat("hus", 11))));
             foreach (string w in new[] { "huss", "almindeligg", "sommerhuss" })
                 Assert.False(da.IsCorrect(w), w);
             Assert.Equal("hus", da.Suggest("huss", 10)[0].Text);

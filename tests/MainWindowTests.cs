@@ -36,7 +36,7 @@ namespace Stavekontrol.Tests
         {
             Start();
             Assert.Contains("Genvej i andre programmer: Ctrl+Alt+K", status.Text);
-            Assert.Equal(new[] { "huss" }, Errors("Jeg har et huss, bl.a. et sommerhus. NASAX a@b.dk C:\\sti #hashtagg abc123 var_x"));
+            Assert.Equal(new[] { "huss" }, Errors("Jeg har et huss, bl.a. et sommerhus. NASAX a@b.dk C:\\sti #hashtagg abc123 var_x 2nd"));
             Assert.Equal("Dansk  ·  1 stavefejl  ·  8 ord", status.Text);
             TestApp.MenuItem(app, "Ignorer ord med STORE BOGSTAVER").PerformClick();
             Assert.Equal(new[] { "huss", "NASAX" }, Errors(box.Text));
@@ -116,6 +116,13 @@ namespace Stavekontrol.Tests
             TestApp.Pump(400);
             Assert.Contains("sommerhuss", File.ReadAllLines(Settings.WordsFile));
             Assert.Empty(box.Errors);
+            // with more than ten corrections, the left column's next arrow pages and adds nothing
+            List.ShowItems(main, main.Location, 20, "", Enumerable.Range(0, 11).Select(i => "ord" + i).ToList(), null, true);
+            var next = (System.Drawing.Rectangle)TestApp.Call(List, "NextRect", 0);
+            at = new MouseEventArgs(MouseButtons.Left, 1, next.X + next.Width / 2, next.Y + next.Height / 2, 0);
+            TestApp.Call(List, "OnMouseMove", at);
+            TestApp.Call(List, "OnMouseClick", at);
+            Assert.Equal(1, TestApp.Field<int>(List, "leftPage"));
             TestApp.Exit(app);
         });
 

@@ -49,8 +49,12 @@ namespace Stavekontrol
             closeBtn.Click += (s, e) => Close();
             copyBtn.Click += (s, e) =>
             {
-                try { Clipboard.SetDataObject(output.Text, true, 5, 50); } catch { }
-                Say(L.T("Oversættelsen er kopieret", "The translation has been copied"), false);
+                try
+                {
+                    Clipboard.SetDataObject(output.Text, true, 5, 50);
+                    Say(L.T("Oversættelsen er kopieret", "The translation has been copied"), false);
+                }
+                catch { }
             };
             replaceBtn.Click += (s, e) =>
             {

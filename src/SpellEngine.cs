@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -162,7 +161,7 @@ namespace Stavekontrol
                 }
             }
             // bogstaver med og uden accent regnes for lignende
-            string[] embedSets =
+            string[] accentSets =
             {
                 "aáàâäåæ",
                 "eéèêë",
@@ -175,9 +174,9 @@ namespace Stavekontrol
             };
             // Every letter in an accent group is made similar to every other letter in that group;
             // for example 'a' and 'å' cost 0.5 to substitute.
-            for (int s = 0; s < embedSets.Length; s++)
+            for (int s = 0; s < accentSets.Length; s++)
             {
-                string grp = embedSets[s];
+                string grp = accentSets[s];
                 for (int a = 0; a < grp.Length; a++)
                 {
                     char ca = grp[a];
@@ -305,8 +304,8 @@ namespace Stavekontrol
             foreach (string f in CaseVariants(w))
             {
                 byte r = Lookup(f);
-                if ((r & 0x10) != 0) return false; // FORBIDDEN
-                if ((r & 0x01) != 0) return true;
+                if ((r & F_FORBID) != 0) return false;
+                if ((r & F_OK) != 0) return true;
             }
             return false;
         }
@@ -345,8 +344,8 @@ namespace Stavekontrol
                 byte r = Lookup(f);
                 // A FORBID flag on any earlier case variant returns false before later variants
                 // are tried, so a forbidden form cannot be accepted through another casing.
-                if ((r & 0x10) != 0) return false;                 // FORBIDDEN
-                if ((r & 0x01) != 0) return true;
+                if ((r & F_FORBID) != 0) return false;
+                if ((r & F_OK) != 0) return true;
                 if (compound && CheckCompound(f)) return true;
             }
             string core = w.Trim('-');
@@ -377,7 +376,7 @@ namespace Stavekontrol
             if (cpdRep)
                 foreach (KeyValuePair<string, string> pair in rep)
                     foreach (string v in RepApply(w, pair.Key, pair.Value))
-                        if ((Lookup(v) & 0x01) != 0) return false;
+                        if ((Lookup(v) & F_OK) != 0) return false;
             return true;
         }
 
@@ -385,9 +384,9 @@ namespace Stavekontrol
         {
             // Memo key packs position and part count as i*64+parts; part counts of 64 or more
             // would collide with the next position, so cpdMax is expected to stay below 63.
-            int dkey = i * 64 + parts;
+            int key = i * 64 + parts;
             bool cached;
-            if (memo.TryGetValue(dkey, out cached)) return cached;
+            if (memo.TryGetValue(key, out cached)) return cached;
             bool ok = false;
             int n = w.Length;
             if (parts <= cpdMax)
@@ -397,19 +396,19 @@ namespace Stavekontrol
                 // that case; a compound needs at least two parts.
                 if (i == 0 && end == n) continue;
                 byte r = Lookup(w, i, end);
-                if (r == 0 || (r & 0x10) != 0) continue;
+                if (r == 0 || (r & F_FORBID) != 0) continue;
                 if (end == n)
                 {
-                    ok = (r & 0x08) != 0; // COMPOUNDEND
+                    ok = (r & F_END) != 0;
                 }
                 else
                 {
-                    byte flag = (i == 0) ? (byte)0x02 : (byte)0x04; // COMPOUNDBEGIN/MIDDLE
+                    byte flag = i == 0 ? F_BEGIN : F_MIDDLE;
                     if ((r & flag) != 0 && (n - end) >= cpdMin)
                         ok = CanSplit(w, end, parts + 1, memo);
                 }
             }
-            memo[dkey] = ok;
+            memo[key] = ok;
             return ok;
         }
 
@@ -441,9 +440,9 @@ namespace Stavekontrol
         {
             if (a == b) return 0;
             int p = Pair(a, b);
-            if (similar.Contains(p)) return 0.5;
+            if (similar.Contains(p)) return COST_SUB_SIMILAR;
             if (near.Contains(p)) return COST_SUB_NEAR;
-            return 1.0;
+            return COST_SUB;
         }
 
         private const double COST_EXTRA = 0.9;       // overflødigt bogstav
@@ -494,7 +493,7 @@ namespace Stavekontrol
             int maxDepth = n + 4;
             int cols = n + 1;
             st.Rows = new double[maxDepth + 2][];
-            for (int rK = 0; rK < st.Rows.Length; rK++) st.Rows[rK] = new double[cols];
+            for (int d = 0; d < st.Rows.Length; d++) st.Rows[d] = new double[cols];
             st.Prefix = new char[maxDepth + 2];
             st.PrefixLow = new char[maxDepth + 2];
             // Row 0 is the empty prefix: consuming j typed letters costs j extra letters, for
@@ -520,10 +519,10 @@ namespace Stavekontrol
                     if (!ok) continue;
                     if (anchored)
                     {
-                        double cv2;
+                        double existing;
                         // A REP rule anchored at both ends replaces the whole word and is fixed at
                         // cost 0.1, unless a cheaper entry already exists.
-                        if (!st.Cands.TryGetValue(v, out cv2) || cv2 > 0.1) st.Cands[v] = 0.1;
+                        if (!st.Cands.TryGetValue(v, out existing) || existing > 0.1) st.Cands[v] = 0.1;
                     }
                     else AddCandidate(st, v, 0.4);
                 }
@@ -574,13 +573,13 @@ namespace Stavekontrol
             HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (KeyValuePair<string, double> pair in list)
             {
-                string sStr = ApplyCase(word, pair.Key);
+                string text = ApplyCase(word, pair.Key);
                 // Distinct candidates can become the same after ApplyCase; duplicates are removed
                 // case-insensitively and the first one, with the better score, is kept.
-                if (seen.Add(sStr.ToLowerInvariant()))
+                if (seen.Add(text.ToLowerInvariant()))
                 {
                     Suggestion s = new Suggestion();
-                    s.Text = sStr;
+                    s.Text = text;
                     s.Score = pair.Value;
                     result.Add(s);
                 }
@@ -598,8 +597,8 @@ namespace Stavekontrol
         private void Search(SearchState st, int node, int depth, int maxDepth)
         {
             if (depth >= maxDepth) return;
-            string lowArr = st.Low;
-            int n = lowArr.Length;
+            string low = st.Low;
+            int n = low.Length;
             double[] prev = st.Rows[depth];
             double[] prev2 = depth > 0 ? st.Rows[depth - 1] : null;
             double[] curr = st.Rows[depth + 1];
@@ -618,11 +617,11 @@ namespace Stavekontrol
                     double del = curr[j - 1] + COST_EXTRA;  // overflødigt tegn
                     double ins = prev[j] + COST_MISSING;    // manglende tegn
                     if (ins < del) del = ins;
-                    double sub = prev[j - 1] + SubCost(lowArr[j - 1], cl);
+                    double sub = prev[j - 1] + SubCost(low[j - 1], cl);
                     if (sub < del) del = sub;
                     // A swapped letter pair matches when the typed pair is the reverse of the
                     // previous and current prefix letters; it reuses the row two levels up.
-                    if (prev2 != null && j > 1 && lowArr[j - 1] == prefLow && lowArr[j - 2] == cl)
+                    if (prev2 != null && j > 1 && low[j - 1] == prefLow && low[j - 2] == cl)
                     {
                         double tr = prev2[j - 2] + COST_TRANS;
                         if (tr < del) del = tr;
@@ -640,10 +639,10 @@ namespace Stavekontrol
                 // A candidate is accepted only if the whole typed word is consumed within budget,
                 // the node ends a word, and neither FORBID (16) nor NOSUG (32) is set; ROOT (64)
                 // lowers the cost by 0.05.
-                if (curr[n] <= st.MaxCost && (outb & 0x01) != 0 && (outb & 0x30) == 0)
+                if (curr[n] <= st.MaxCost && (outb & F_OK) != 0 && (outb & (F_FORBID | F_NOSUG)) == 0)
                 {
                     string s = new string(st.Prefix, 0, depth + 1);
-                    AddCandidate(st, s, curr[n] - ((outb & 0x40) != 0 ? 0.05 : 0));
+                    AddCandidate(st, s, curr[n] - ((outb & F_ROOT) != 0 ? 0.05 : 0));
                 }
                 Search(st, target, depth + 1, maxDepth);
             }
@@ -693,7 +692,7 @@ namespace Stavekontrol
             foreach (string s in freqWords)
             {
                 if (s.Length < pl.Length || !s.StartsWith(pl, StringComparison.Ordinal)) continue;
-                if ((Lookup(s) & 0x10) != 0) continue;  // forbudte ord
+                if ((Lookup(s) & F_FORBID) != 0) continue;  // forbudte ord
                 result.Add(ApplyCase(prefix, s));
                 if (result.Count >= max) return result;
             }
@@ -713,7 +712,7 @@ namespace Stavekontrol
             foreach (string s in freqWords)
             {
                 if (s.Length < minLength || !s.StartsWith(pl, StringComparison.Ordinal)) continue;
-                if ((Lookup(s) & 0x30) != 0 || s.IndexOf('\'') >= 0) continue;  // forbudte, uden forslag, apostrof
+                if ((Lookup(s) & (F_FORBID | F_NOSUG)) != 0 || s.IndexOf('\'') >= 0) continue;  // forbudte, uden forslag, apostrof
                 if (seen.Add(s))
                 {
                     result.Add(ApplyCase(prefix, s));
@@ -736,7 +735,7 @@ namespace Stavekontrol
                 byte outb = output[frame.Key];
                 // Only root words that are not forbidden, not marked no-suggest, have no
                 // apostrophe and are long enough are offered here.
-                if ((outb & 0x01) != 0 && (outb & 0x40) != 0 && (outb & 0x30) == 0
+                if ((outb & F_OK) != 0 && (outb & F_ROOT) != 0 && (outb & (F_FORBID | F_NOSUG)) == 0
                     && wstr.Length >= minLength && wstr.IndexOf('\'') < 0 && seen.Add(wstr))
                     result.Add(ApplyCase(prefix, wstr));
                 int lo = first[frame.Key], hi = lo + count[frame.Key];

@@ -189,7 +189,7 @@ namespace Stavekontrol
         /// Vis popupen med indholdet ved en placering kontrolleren finder
         /// selv ud fra popupens faktiske stoerrelse (undgaar to-faset layout).
         /// </summary>
-        public void ShowItemsPlaced(System.Func<Size, Point> place, string typedPrefix,
+        public void ShowItemsPlaced(Func<Size, Point> place, string typedPrefix,
             List<string> common, List<string> longer, bool isCorrection)
         {
             // Prepare has already set Size, so the placement callback receives the real final
@@ -256,8 +256,8 @@ namespace Stavekontrol
             }
             else
             {
-                int ni = selIndex + delta;
-                if (ni < 0)
+                int next = selIndex + delta;
+                if (next < 0)
                 {
                     // Moving up past the first item clears the selection but still reports the key
                     // as handled.
@@ -266,7 +266,7 @@ namespace Stavekontrol
                     return true;
                 }
                 // Clamped to the last item of the column, so repeated downward moves stop there.
-                selIndex = Math.Min(ni, Col(selCol).Count - 1);
+                selIndex = Math.Min(next, Col(selCol).Count - 1);
             }
             FollowSelection();
             return true;
@@ -275,15 +275,15 @@ namespace Stavekontrol
         public bool SwitchColumn(int dir)
         {
             if (!HasSelection) return false;
-            int oc = dir > 0 ? 1 : 0;
+            int col = dir > 0 ? 1 : 0;
             // The call returns true even when nothing changes, so the key stays consumed.
-            if (oc == selCol || Col(oc).Count == 0) return true;
-            int page = oc == 0 ? leftPage : rightPage;
+            if (col == selCol || Col(col).Count == 0) return true;
+            int page = col == 0 ? leftPage : rightPage;
             int rowInPage = selIndex % PageSize;
-            selCol = oc;
+            selCol = col;
             // Keeps the same row within the target column's current page, clamped to its last
             // item.
-            selIndex = Math.Min(page * PageSize + rowInPage, Col(oc).Count - 1);
+            selIndex = Math.Min(page * PageSize + rowInPage, Col(col).Count - 1);
             FollowSelection();
             return true;
         }

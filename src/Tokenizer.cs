@@ -83,12 +83,12 @@ namespace Stavekontrol
             if (w.Length < 2) return false;
             if (ignoreUpper)
             {
-                int upper = 0, ncs = 0;
+                int upper = 0, letters = 0;
                 foreach (char c in w)
-                    if (char.IsLetter(c)) { ncs++; if (char.IsUpper(c)) upper++; }
+                    if (char.IsLetter(c)) { letters++; if (char.IsUpper(c)) upper++; }
                 // Needs more than one letter, so a single capital among digits or symbols is still
                 // checked.
-                if (ncs > 1 && upper == ncs) return false; // kun store bogstaver
+                if (letters > 1 && upper == letters) return false; // kun store bogstaver
             }
             return true;
         }
